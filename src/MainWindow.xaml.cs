@@ -9,10 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using WindowsMessageBox = System.Windows.MessageBox;
-using WindowsMessageBoxButton = System.Windows.MessageBoxButton;
-using WindowsMessageBoxImage = System.Windows.MessageBoxImage;
-using WindowsMessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace Wind_Simulator
 {
@@ -835,13 +831,13 @@ namespace Wind_Simulator
                 return;
             }
 
-            var confirm = WindowsMessageBox.Show(
+            var confirm = MessageBox.Show(
                 "Keep AeroShift connected to USB until the update is complete.\n\nContinue with the firmware update?",
                 "AeroShift Firmware Update",
-                WindowsMessageBoxButton.YesNo,
-                WindowsMessageBoxImage.Warning);
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning);
 
-            if (confirm != WindowsMessageBoxResult.Yes)
+            if (confirm != MessageBoxResult.Yes)
                 return;
 
             // The flag is set before the lock wait, so the presence monitor and other handlers
@@ -971,13 +967,13 @@ namespace Wind_Simulator
                 return;
             }
 
-            var confirm = WindowsMessageBox.Show(
+            var confirm = MessageBox.Show(
                 "AeroShift will restart using the previous firmware version.\n\nContinue with firmware rollback?",
                 "AeroShift Firmware Rollback",
-                WindowsMessageBoxButton.YesNo,
-                WindowsMessageBoxImage.Warning);
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning);
 
-            if (confirm != WindowsMessageBoxResult.Yes)
+            if (confirm != MessageBoxResult.Yes)
                 return;
 
             _firmwareUpdateInProgress = true;
