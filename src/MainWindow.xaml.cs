@@ -71,7 +71,7 @@ namespace Wind_Simulator
 
             Loaded += async (_, _) =>
             {
-                HidSharp.DeviceList.Local.Changed += OnHidDeviceListChanged;
+                DeviceList.Local.Changed += OnHidDeviceListChanged;
                 _usbMonitor.Start();
                 await CheckControllerPresence();
             };
@@ -80,7 +80,7 @@ namespace Wind_Simulator
                 _closingApp = true;
                 _airConfigDebounce.Stop();
                 _usbMonitor.Stop();
-                HidSharp.DeviceList.Local.Changed -= OnHidDeviceListChanged;
+                DeviceList.Local.Changed -= OnHidDeviceListChanged;
                 CloseCurrentStream();
             };
 
@@ -397,7 +397,7 @@ namespace Wind_Simulator
             _presenceCheckInProgress = true;
             try
             {
-                var devices = HidSharp.DeviceList.Local
+                var devices = DeviceList.Local
                     .GetHidDevices(AeroShiftVid, AeroShiftPid)
                     .ToList();
 
@@ -519,7 +519,7 @@ namespace Wind_Simulator
         {
             try
             {
-                var devices = HidSharp.DeviceList.Local
+                var devices = DeviceList.Local
                     .GetHidDevices(AeroShiftVid, AeroShiftPid)
                     .ToList();
 
@@ -1245,7 +1245,7 @@ namespace Wind_Simulator
 
             // Commands are ASCII, newline-terminated and zero-padded to the full report length
             // after the report ID.
-            byte[] ascii = System.Text.Encoding.ASCII.GetBytes(command);
+            byte[] ascii = Encoding.ASCII.GetBytes(command);
 
             // HidSharp requires an output report with the supplied report ID in position 0.
             int reportLength = _device?.GetMaxOutputReportLength() ?? 64;
@@ -1276,7 +1276,7 @@ namespace Wind_Simulator
 
             // Byte 0 is the report ID and is skipped. Trailing zero padding, CR, LF and spaces are
             // trimmed so replies can be compared exactly.
-            return System.Text.Encoding.ASCII.GetString(report, 1, bytesRead - 1)
+            return Encoding.ASCII.GetString(report, 1, bytesRead - 1)
                 .Trim('\0', '\r', '\n', ' ');
         }
 
