@@ -1048,7 +1048,8 @@ namespace Wind_Simulator
 
             Array.Copy(firmware, offset, report, 5, count);
 
-            // Magic, sequence, count and payload (bytes 1 to 61, zero padding included). CRC itself is excluded.
+            // Magic, sequence, count and payload (bytes 1 to 61, zero padding included). CRC
+            // itself is excluded.
             ushort crc = CalculateCrc16(report, 1, 61);
 
             report[62] = (byte)(crc & 0xFF);
